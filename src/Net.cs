@@ -57,13 +57,13 @@ namespace SimpleTeamLives
             Safe.Optional("Net.PublishLives", () => Lives.Value = value);
         }
 
-        internal static void SendNotice(string header, string body, bool warning = false)
+        internal static void SendNotice(string header, string body, bool urgent = false)
         {
             if (!IsHost) return;
             // Without the message channel the host still sees its own notice, but other players
             // get nothing.
-            if (Notice == null) { Hud.ShowLocal(header, body, warning); return; }
-            Safe.Optional("Net.SendNotice", () => Notice.SendClients(header + Sep + body + Sep + (warning ? "1" : "0")));
+            if (Notice == null) { Hud.ShowLocal(header, body, urgent); return; }
+            Safe.Optional("Net.SendNotice", () => Notice.SendClients(header + Sep + body + Sep + (urgent ? "1" : "0")));
         }
 
         internal static void SendOutOfLives()

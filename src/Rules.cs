@@ -50,8 +50,8 @@ namespace SimpleTeamLives
                 return result;
             }
 
-            // Per-round mode costs one life only when nobody made it back.
-            if (lossMode == LifeLossMode.PerRound)
+            // Wipe-only mode costs one life only when nobody made it back.
+            if (lossMode == LifeLossMode.WipeOnly)
             {
                 // Example: before 3 with nobody on the ship gives 2. Deaths with a survivor aboard
                 // give NoChange.

@@ -342,14 +342,14 @@ internal static class TeamLives
             var vanillaDecide = Rules.Decide(
                 teamLivesOn: false,
                 keepShipScrapOnWipe: Settings.KeepShipScrapOnWipe,
-                lives: 0,
+                before: 0,
                 dead: dead,
                 alive: alive,
-                voyage: voyage,
+                onCompanyMoon: voyage,
                 countCompanyMoonDeaths: Settings.CountCompanyMoonDeaths,
-                gameOverMode: Settings.GameOverMode,
+                mode: Settings.GameOverMode,
                 canFire: Patches.CanFire,
-                lifeLossMode: Settings.LifeLossMode);
+                lossMode: Settings.LifeLossMode);
             // Only the scrap decision is used here; no lives change and no notice is sent.
             _protectShipScrap = vanillaDecide.KeepShipScrap;
 
@@ -385,14 +385,14 @@ internal static class TeamLives
             case TakeoffResult.NoChange:
                 return; // no one told
 
-            case TakeoffResult.GameOver:
+            case TakeoffResult.FireTeam:
                 // The firing sequence runs later, from ContinueOrFire.
                 _gameOverPending = true;
                 // Stored so a game over that nobody acts on can expire in ContinueOrFire.
                 _gameOverPendingSince = now;
                 return;
 
-            case TakeoffResult.GameOverWarnOnly:
+            case TakeoffResult.ZeroWarning:
                 var unavailable = Patches.CanFire
                     ? "Warn mode: the run would have ended here."
                     : "The run should have ended here, but firing isn't available in this game version.";
