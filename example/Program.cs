@@ -16,7 +16,7 @@ namespace SimpleTeamLives.Example
         public static StartOfRound Round;
         private static RoundManager _roundManager;
         private static TimeOfDay _timeOfDay;
-        private static Terminal _terminal;
+        public static Terminal Terminal;
 
         public static void Main()
         {
@@ -47,7 +47,7 @@ namespace SimpleTeamLives.Example
             else if (line.Trim() == "leave") Leave();
             else if (line.Trim() == "quota") _timeOfDay.SetNewProfitQuota();
             else if (line.Trim() == "save") GameNetworkManager.Instance.SaveGame();
-            else if (words[0] == "type" && words.Length > 1) _terminal.OnSubmit(string.Join(" ", words.Skip(1)));
+            else if (words[0] == "type" && words.Length > 1) Terminal.OnSubmit(string.Join(" ", words.Skip(1)));
             else if (words[0] == "dnc" && number) Console.WriteLine(DefinitelyNotCheats.Compat.AddLives(n));
             else Console.WriteLine(Usage);
             for (int frame = 0; frame < 6; frame++) HUDManager.Instance?.Update();
@@ -68,8 +68,8 @@ namespace SimpleTeamLives.Example
             Revive();
             _roundManager = new RoundManager();
             _timeOfDay = new TimeOfDay();
-            _terminal = new Terminal();
-            _terminal.Start();
+            Terminal = new Terminal();
+            Terminal.Start();
             game.LoadGame();
         }
 

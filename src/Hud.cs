@@ -57,7 +57,7 @@ namespace SimpleTeamLives
 
         internal static void TryFlush()
         {
-            if (_flushOff || Queue.Count == 0) return;
+            if (_flushOff) return;
             try
             {
                 var hud = HUDManager.Instance;
@@ -68,8 +68,8 @@ namespace SimpleTeamLives
                 {
                     if (_lastHud != null) Queue.Clear();
                     _lastHud = hud;
-                    if (Queue.Count == 0) return;
                 }
+                if (Queue.Count == 0) return;
                 // The field refs are null if reflection failed in Init. The hidden and tip checks
                 // are then skipped rather than blocking every notice.
                 if (_hudHidden != null && _hudHidden(hud)) return;
