@@ -47,6 +47,12 @@ namespace SimpleTeamLives.Tests
 
         private static string SaveFile(string save) => Path.Combine("ModData", save + ".txt");
 
+        private static void Store(string save, string line)
+        {
+            Directory.CreateDirectory("ModData");
+            File.WriteAllText(SaveFile(save), line + "\n");
+        }
+
         private static string Saved(string save) => File.Exists(SaveFile(save)) ? File.ReadAllText(SaveFile(save)).Trim() : "";
 
         [Fact]
@@ -99,8 +105,7 @@ namespace SimpleTeamLives.Tests
         public void SavedLivesLoadAndMoveFromAnOlderKey()
         {
             Configure(true);
-            Directory.CreateDirectory("ModData");
-            File.WriteAllText(SaveFile("old"), "talvotor.SimpleTeamLives.TeamLives=7\n");
+            Store("old", "talvotor.SimpleTeamLives.TeamLives=7");
             Assert.Contains("Team lives: 7", Run("host old", "type lives"));
             Assert.Contains("SimpleTeamLives.TeamLives=7", File.ReadAllLines(SaveFile("old")));
         }
@@ -202,8 +207,7 @@ namespace SimpleTeamLives.Tests
         public void UnreadableSavedLivesAreKeptAndNotOverwritten()
         {
             Configure(true);
-            Directory.CreateDirectory("ModData");
-            File.WriteAllText(SaveFile("broken"), "SimpleTeamLives.TeamLives=lots\n");
+            Store("broken", "SimpleTeamLives.TeamLives=lots");
             Assert.Contains("Team lives: 3", Run("host broken", "type lives", "save", "land Titan", "die 4", "leave"));
             Assert.Equal("SimpleTeamLives.TeamLives=lots", Saved("broken"));
         }
