@@ -23,9 +23,9 @@ namespace SimpleTeamLives
         {
             Safe.Optional("Net.Init.Lives", () =>
             {
-                // Starts at -2, which matches Rules.ValueUnknown, so the count reads as not loaded
-                // until the host publishes.
-                Lives = LNetworkVariable<int>.Connect("Lives", -2);
+                // Starts at Rules.ValueUnknown, so the count reads as not loaded until the host
+                // publishes.
+                Lives = LNetworkVariable<int>.Connect("Lives", Rules.ValueUnknown);
             });
             Safe.Optional("Net.Init.Notice", () =>
             {

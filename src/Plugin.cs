@@ -4,7 +4,7 @@ using HarmonyLib;
 
 namespace SimpleTeamLives
 {
-    [BepInPlugin(Guid, "SimpleTeamLives", Version)]
+    [BepInPlugin(Guid, Name, Version)]
     [BepInDependency("LethalNetworkAPI", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("MaxWasUnavailable.LethalModDataLib", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.sigurd.csync", "5.0.0")]

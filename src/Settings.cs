@@ -29,50 +29,50 @@ public class StlConfig : SyncedConfig2<StlConfig>
 
     [SyncedEntryField] public SyncedEntry<LifeLossMode> LifeLossMode;
 
-    public StlConfig(ConfigFile cfg) : base("talvotor.SimpleTeamLives")
+    public StlConfig(ConfigFile cfg) : base(Plugin.Guid)
     {
         TeamLives = cfg.BindSyncedEntry(
-            "General",
+            Settings.Section.General,
             "TeamLives",
             Settings.Defaults.TeamLives,
             Settings.Descriptions.TeamLives);
         StartingLives = cfg.BindSyncedEntry(
-            "Lives",
+            Settings.Section.Lives,
             "StartingLives",
             Settings.Defaults.StartingLives,
             Settings.Descriptions.StartingLives);
         LivesPerQuota = cfg.BindSyncedEntry(
-            "Lives",
+            Settings.Section.Lives,
             "LivesPerQuota",
             Settings.Defaults.LivesPerQuota,
             Settings.Descriptions.LivesPerQuota);
         MaxLives = cfg.BindSyncedEntry(
-            "Lives",
+            Settings.Section.Lives,
             "MaxLives",
             Settings.Defaults.MaxLives,
             Settings.Descriptions.MaxLives);
         CountCompanyMoonDeaths = cfg.BindSyncedEntry(
-            "Lives",
+            Settings.Section.Lives,
             "CountCompanyMoonDeaths",
             Settings.Defaults.CountCompanyMoonDeaths,
             Settings.Descriptions.CountCompanyMoonDeaths);
         GameOverMode = cfg.BindSyncedEntry(
-            "Game over",
+            Settings.Section.GameOver,
             "GameOverMode",
             Settings.Defaults.GameOverMode,
             Settings.Descriptions.GameOverMode);
         ShowLivesOnTakeoff = cfg.BindSyncedEntry(
-            "Display",
+            Settings.Section.Display,
             "ShowLivesOnTakeoff",
             Settings.Defaults.ShowLivesOnTakeoff,
             Settings.Descriptions.ShowLivesOnTakeoff);
         LifeLossMode = cfg.BindSyncedEntry(
-            "Lives",
+            Settings.Section.Lives,
             "LifeLossMode",
             Settings.Defaults.LifeLossMode,
             Settings.Descriptions.LifeLossMode);
         KeepShipScrapOnWipe = cfg.BindSyncedEntry(
-            "Lives",
+            Settings.Section.Lives,
             "KeepShipScrapOnWipe",
             Settings.Defaults.KeepShipScrapOnWipe,
             Settings.Descriptions.KeepShipScrapOnWipe);
@@ -157,8 +157,8 @@ internal static class Settings
     }
 
     /// <summary>
-    /// These strings must match the section names used in StlConfig, or the fallback would read
-    /// different entries from the file.
+    /// Section names shared by StlConfig and the local fallback, so both read the same entries
+    /// from the file.
     /// </summary>
     internal static class Section
     {

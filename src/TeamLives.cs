@@ -66,8 +66,8 @@ internal static class TeamLives
     private static Func<StartOfRound, int[]>? _getEndgameStatsInOrder;
 
     /// <summary>
-    /// -3 means team lives are off, and -2 means they are on but not yet loaded for the save now
-    /// open. Zero and up is the count.
+    /// Rules.ValueOffByConfig means team lives are off, and Rules.ValueUnknown means they are on
+    /// but not yet loaded for the save now open. Zero and up is the count.
     /// </summary>
     internal static int LivesForDisplay
     {
@@ -75,10 +75,10 @@ internal static class TeamLives
         {
             if (Settings.TeamLivesOn)
             {
-                return _livesReady && _livesFile == CurrentSaveFile ? Lives : -2;
+                return _livesReady && _livesFile == CurrentSaveFile ? Lives : Rules.ValueUnknown;
             }
 
-            return -3;
+            return Rules.ValueOffByConfig;
         }
     }
 
@@ -105,7 +105,7 @@ internal static class TeamLives
                 if (!isServer) return;
                 if (!Settings.TeamLivesOn)
                 {
-                    Net.PublishLives(-3);
+                    Net.PublishLives(Rules.ValueOffByConfig);
                     return;
                 }
 
@@ -161,7 +161,7 @@ internal static class TeamLives
         _livesReady = false;
         _livesFile = null;
         _announceNewRun = false;
-        Net.PublishLives(-3);
+        Net.PublishLives(Rules.ValueOffByConfig);
     }
 
     private static void LoadOrInitialise(string saveFileName)
@@ -231,7 +231,7 @@ internal static class TeamLives
         // that is now open.
         if (!Rules.ShouldWriteLives(Settings.TeamLivesOn, IsHosting, _livesReady, _saveBlocked, _livesFile == CurrentSaveFile)) return;
         // Keep this key in step with the one named in the migration message in LoadOrInitialise.
-        if (!SaveLoadHandler.SaveData(Lives, "SimpleTeamLives.TeamLives", SaveLocation.CurrentSave))
+        if (!SaveLoadHandler.SaveData(Lives, SaveKeys.Lives, SaveLocation.CurrentSave))
         {
             Safe.WarnOnce("SaveLives", "LethalModDataLib reported it couldn't save team lives (further save failures not logged)");
         }
