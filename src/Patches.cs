@@ -33,7 +33,7 @@ namespace SimpleTeamLives
             Patch(harmony, "quota refill", typeof(TimeOfDay), "SetNewProfitQuota",
                 prefix: null, postfix: nameof(SetNewProfitQuota_Postfix), postfixPriority: Priority.Normal);
 
-            // Restore from the save every round.
+            // Round start: clears the round's flags and announces a new run.
             Patch(harmony, "round start", typeof(StartOfRound), "StartGame",
                 prefix: null, postfix: nameof(StartGame_Postfix), postfixPriority: Priority.Normal);
 

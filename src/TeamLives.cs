@@ -23,7 +23,7 @@ internal static class TeamLives
 
     /// <summary>
     /// Compared with currentLevel.sceneName to mark a Company moon takeoff, which Rules.Decide
-    /// receives as voyage.
+    /// receives as onCompanyMoon.
     /// </summary>
     private const string CompanySceneName = "CompanyBuilding";
 
@@ -334,7 +334,7 @@ internal static class TeamLives
 
         CountPlayers(sor, out var dead, out var alive);
 
-        var voyage = sor.currentLevel != null && sor.currentLevel.sceneName == CompanySceneName;
+        var onCompanyMoon = sor.currentLevel != null && sor.currentLevel.sceneName == CompanySceneName;
 
         if (!Settings.TeamLivesOn)
         {
@@ -345,7 +345,7 @@ internal static class TeamLives
                 before: 0,
                 dead: dead,
                 alive: alive,
-                onCompanyMoon: voyage,
+                onCompanyMoon: onCompanyMoon,
                 countCompanyMoonDeaths: Settings.CountCompanyMoonDeaths,
                 mode: Settings.GameOverMode,
                 canFire: Patches.CanFire,
@@ -368,7 +368,7 @@ internal static class TeamLives
             teamLivesOn: true,
             keepShipScrapOnWipe: Settings.KeepShipScrapOnWipe,
             Lives, dead, alive,
-            voyage,
+            onCompanyMoon,
             Settings.CountCompanyMoonDeaths,
             Settings.GameOverMode,
             Patches.CanFire,
@@ -378,7 +378,7 @@ internal static class TeamLives
 
         Plugin.Log.LogInfo($"Takeoff ({Settings.LifeLossMode}): {dead} dead, {alive} alive (vanilla living={sor.livingPlayers}), "
             + $"lives {o.Before} -> {o.After}, {o.Result}"
-            + (voyage ? " (Company moon)" : ""));
+            + (onCompanyMoon ? " (Company moon)" : ""));
 
         switch (o.Result)
         {
@@ -393,10 +393,10 @@ internal static class TeamLives
                 return;
 
             case TakeoffResult.ZeroWarning:
-                var unavailable = Patches.CanFire
+                var body = Patches.CanFire
                     ? "Warn mode: the run would have ended here."
                     : "The run should have ended here, but firing isn't available in this game version.";
-                Net.SendNotice("Out of team lives", unavailable, urgent: true);
+                Net.SendNotice("Out of team lives", body, urgent: true);
                 return;
 
             case TakeoffResult.Deducted:
@@ -449,13 +449,13 @@ internal static class TeamLives
 
         if (Settings.ShowLivesOnTakeoff)
         {
-            var before = o.Before == o.After
+            var header = o.Before == o.After
                 ? $"Team lives: {o.After}"
                 : $"Team lives: {o.Before} -> {o.After}";
 
-            var dead = ending ?? (o.Dead == 1 ? "1 crew member didn't make it back." : $"{o.Dead} crew members didn't make it back.");
+            var body = ending ?? (o.Dead == 1 ? "1 crew member didn't make it back." : $"{o.Dead} crew members didn't make it back.");
 
-            Net.SendNotice(before, dead, urgent: o.After == 0);
+            Net.SendNotice(header, body, urgent: o.After == 0);
         }
         else if (ending != null)
         {
