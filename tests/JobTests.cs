@@ -39,10 +39,10 @@ namespace SimpleTeamLives.Tests
 
         private static void Configure(bool teamLives, LifeLossMode loss = LifeLossMode.WipeOnly, GameOverMode mode = GameOverMode.Fire)
         {
-            Set("General", "TeamLives", teamLives);
-            Set("Lives", "LifeLossMode", loss);
-            Set("Lives", "CountCompanyMoonDeaths", true);
-            Set("Game over", "GameOverMode", mode);
+            Set(Settings.Section.General, "TeamLives", teamLives);
+            Set(Settings.Section.Lives, "LifeLossMode", loss);
+            Set(Settings.Section.Lives, "CountCompanyMoonDeaths", true);
+            Set(Settings.Section.GameOver, "GameOverMode", mode);
         }
 
         private static string SaveFile(string save) => Path.Combine("ModData", save + ".txt");
@@ -124,7 +124,7 @@ namespace SimpleTeamLives.Tests
         public void TakeoffCountsDeathsOnceAndTellsTheCrew()
         {
             Configure(true, LifeLossMode.PerDeath);
-            Set("Lives", "CountCompanyMoonDeaths", false);
+            Set(Settings.Section.Lives, "CountCompanyMoonDeaths", false);
             string output = Run("host takeoff", "land CompanyBuilding", "die 2", "leave", "land Titan", "die 2", "leave");
             Capture(Program.Round.EndOfGameClientRpc);
             Assert.Contains("[Tip] Team lives: 3 -> 1 | 2 crew members didn't make it back.", output);
